@@ -516,7 +516,7 @@ namespace Room
                 }
                 #endregion
             }
-            else if (PlayerConnections.TryGetValue(connId, out Player player))
+            else if (PlayerConnections.TryGetValue(connId, out Player player) || connId == 0)
             {
                 switch (msgType)
                 {
@@ -1315,7 +1315,7 @@ namespace Room
                 sumClanData += Encoding.UTF8.GetBytes(clan.Name).Length + clan.Members.Count * 4 + 16;
             }
 
-            int bufferSize = 17 + Players.Count * (36 + CharacterAbilities.DataSize) + playerNamesBufferCountSum + World_.World.BufferSize + buildingsBufferCountSum + sumClanData;
+            int bufferSize = 17 + Players.Count * (40 + CharacterAbilities.DataSize) + playerNamesBufferCountSum + World_.World.BufferSize + buildingsBufferCountSum + sumClanData;
 
             int i = 0;
             sendBuffer[i++] = (byte)SendMessageType.Reconnect;
