@@ -2,10 +2,9 @@ using UnityEngine;
 
 namespace Room
 {
-    /// <summary>What has health and can hit: a mob turns to face it.</summary>
+    /// <summary>What a character is to a mob that it hits: the mob turns to face it.</summary>
     public interface IHealth
     {
-        int Health { get; set; }
         Transform Transform { get; }
     }
 }
