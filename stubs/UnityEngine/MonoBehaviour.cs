@@ -11,6 +11,7 @@ namespace UnityEngine
     {
         internal bool started;
         internal List<Coroutine> coroutines;
+        internal MethodInfo start, update;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -79,6 +80,8 @@ namespace UnityEngine
         {
             behaviour.started = false;
             behaviour.coroutines = new List<Coroutine>();
+            behaviour.start = Find(behaviour, "Start");
+            behaviour.update = Find(behaviour, "Update");
             behaviours.Add(behaviour);
         }
 
@@ -93,9 +96,9 @@ namespace UnityEngine
                 if (!behaviour.started)
                 {
                     behaviour.started = true;
-                    Call(behaviour, "Start");
+                    Call(behaviour, behaviour.start);
                 }
-                Call(behaviour, "Update");
+                Call(behaviour, behaviour.update);
                 foreach (Coroutine coroutine in behaviour.coroutines.ToArray())
                 {
                     if (behaviour.coroutines.Contains(coroutine) && Time.time >= coroutine.resumeTime && !coroutine.MoveNext())
@@ -104,9 +107,11 @@ namespace UnityEngine
             }
         }
 
-        private static void Call(MonoBehaviour behaviour, string name)
+        private static MethodInfo Find(MonoBehaviour behaviour, string name) =>
+            behaviour.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
+
+        private static void Call(MonoBehaviour behaviour, MethodInfo method)
         {
-            MethodInfo method = behaviour.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes);
             try
             {
                 _ = method?.Invoke(behaviour, null);
