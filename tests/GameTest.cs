@@ -56,11 +56,15 @@ namespace Room.Tests
                     byte[] chunk = new byte[tcp.Available];
                     received.AddRange(chunk[..tcp.GetStream().Read(chunk)]);
                 }
-                if (received.Count >= 4 && received.Count >= 4 + BitConverter.ToInt32(received.GetRange(0, 4).ToArray()))
+                if (received.Count >= 4)
                 {
-                    byte[] message = received.GetRange(4, BitConverter.ToInt32(received.GetRange(0, 4).ToArray())).ToArray();
-                    received.RemoveRange(0, 4 + message.Length);
-                    return message;
+                    int length = BitConverter.ToInt32(received.GetRange(0, 4).ToArray());
+                    if (received.Count >= 4 + length)
+                    {
+                        byte[] message = received.GetRange(4, length).ToArray();
+                        received.RemoveRange(0, 4 + length);
+                        return message;
+                    }
                 }
                 Assert.True(DateTime.Now < deadline, "no message came");
                 EngineLoop.RunFrame();
