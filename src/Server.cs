@@ -524,14 +524,14 @@ namespace Room
                         #region MovePlayer
                         {
                             int id = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(id, out Player player1)) break;
+                            if (!Players.TryGetValue(id, out Player player1) || player1 != player) break;
                             player1.Character.Transform.position = new Vector2(BitConverter.ToSingle(buffer, 5), BitConverter.ToSingle(buffer, 9));
                             player1.Character.Rigidbody.velocity = new Vector2(BitConverter.ToSingle(buffer, 17), BitConverter.ToSingle(buffer, 21));
                             player1.Character.Transform.eulerAngles = new Vector3(0, 0, BitConverter.ToSingle(buffer, 13));
                             player1.HasConnection = true;
 
                             player1.MovesCount++;
-                            player1.AllPing += (DateTime.Now - Players[id].lastMoveTime).Milliseconds;
+                            player1.AllPing += (int)(DateTime.Now - Players[id].lastMoveTime).TotalMilliseconds;
                             player1.lastMoveTime = DateTime.Now;
 
                             float x = player1.Character.Transform.position.x;
@@ -591,7 +591,7 @@ namespace Room
                         #region NoMovePlayer
                         {
                             int id = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(id, out Player player1)) break;
+                            if (!Players.TryGetValue(id, out Player player1) || player1 != player) break;
                             float x = player1.Character.Transform.position.x;
                             float y = player1.Character.Transform.position.y;
                             float _x, _y;
@@ -669,7 +669,7 @@ namespace Room
                         {
                             buffer[0] = (int)SendMessageType.Tool;
                             int id = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(id, out Player player1)) break;
+                            if (!Players.TryGetValue(id, out Player player1) || player1 != player) break;
 
                             int toolID = BitConverter.ToInt32(buffer, 5);
 
@@ -753,7 +753,7 @@ namespace Room
                             mob.Health -= damage;
                             _ = CopyBuffer(BitConverter.GetBytes(mob.Health), buffer, 5);
                             int killerID = BitConverter.ToInt32(buffer, 21);
-                            IHealth killer = killerID >= 0 ? Players[killerID].Character : null;
+                            IHealth killer = killerID >= 0 && Players.TryGetValue(killerID, out Player killerPlayer) ? killerPlayer.Character : null;
                             int ind = 25;
                             int i = 0;
                             if (mob.Health <= 0)
@@ -886,7 +886,7 @@ namespace Room
                         {
                             buffer[0] = (int)SendMessageType.PlayerHeal;
                             int id = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(id, out Player player1)) break;
+                            if (!Players.TryGetValue(id, out Player player1) || player1 != player) break;
                             int health = BitConverter.ToInt32(buffer, 5);
 
                             player1.Character.Health += health;
@@ -906,10 +906,10 @@ namespace Room
                         {
                             buffer[0] = (int)SendMessageType.CreateBuilding;
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(playerID, out Player player1)) break;
+                            if (!Players.TryGetValue(playerID, out Player player1) || player1 != player) break;
 
                             int buildingID = BitConverter.ToInt32(buffer, 5);
-                            if (buildingID >= NetworkResources.Buildings.Length) break;
+                            if (buildingID < 0 || buildingID >= NetworkResources.Buildings.Length) break;
                             if (player1.BuildingsCounts[NetworkResources.Buildings[buildingID].BuildingID] >= player1.BuildingsMaxCounts[NetworkResources.Buildings[buildingID].BuildingID]) return;
                             Vector2 pos = new Vector2();
 
@@ -936,7 +936,7 @@ namespace Room
                         #region PlayerRespawn
                         {
                             int id = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(id, out Player player1)) break;
+                            if (!Players.TryGetValue(id, out Player player1) || player1 != player) break;
                             
                             player1.Character.gameObject.SetActive(true);
 
@@ -961,7 +961,7 @@ namespace Room
                                 break;
 
                             int clanID = BitConverter.ToInt32(buffer, 5);
-                            if (!Clans.TryGetValue(clanID, out Clan clan) || clan.Members.Contains(player1)) break;
+                            if (!Clans.TryGetValue(clanID, out Clan clan) || clan.Owner != player || clan.Members.Contains(player1)) break;
                             clan.Members.Add(player1);
                             player1.Clan = clan;
 
@@ -981,7 +981,7 @@ namespace Room
                         #region JoinClan
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(playerID, out Player player1))
+                            if (!Players.TryGetValue(playerID, out Player player1) || player1 != player)
                                 break;
 
                             int clanID = BitConverter.ToInt32(buffer, 5);
@@ -1000,7 +1000,7 @@ namespace Room
                         #region LeaveClan
                         {
                             int playerID = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(playerID, out Player player1))
+                            if (!Players.TryGetValue(playerID, out Player player1) || player1 != player || player1.Clan == null)
                                 break;
 
                             player1.Clan.Members.Remove(player1);
@@ -1021,7 +1021,7 @@ namespace Room
                             int nameLength = BitConverter.ToInt32(buffer, 5);
                             string name = Encoding.UTF8.GetString(buffer, 9, nameLength);
 
-                            if (!Players.TryGetValue(ownerID, out Player player1)) break;
+                            if (!Players.TryGetValue(ownerID, out Player player1) || player1 != player) break;
 
                             Clan clan = new Clan(name, player1);
                             Clans.Add(clan.ID, clan);
@@ -1042,7 +1042,7 @@ namespace Room
                         #region DestroyClan
                         {
                             int clanID = BitConverter.ToInt32(buffer, 1);
-                            if (!Clans.TryGetValue(clanID, out Clan clan)) break;
+                            if (!Clans.TryGetValue(clanID, out Clan clan) || clan.Owner != player) break;
 
                             Debug.Log($"Destroy Clan: {clan.Name}");
 
@@ -1068,7 +1068,7 @@ namespace Room
                         {
                             buffer[0] = (int)SendMessageType.ChangeAbilitys;
                             int id = BitConverter.ToInt32(buffer, 1);
-                            if (!Players.TryGetValue(id, out Player player1)) break;
+                            if (!Players.TryGetValue(id, out Player player1) || player1 != player) break;
 
                             player1.Character.Abilities = CharacterAbilities.Deserialize(buffer, 5);
 

@@ -90,6 +90,9 @@ namespace Room.Tests
             Assert.Equal(1000f, Float(update, 9));
             Assert.Equal(0, Int(update, 29));
             Assert.Equal(1010f, PlayerOf(mover).Character.Transform.position.x);
+            near.Send(ReceiveMessageType.MovePlayer, mover.ID, 0f, 0f, 0f, 0f, 0f);
+            _ = near.UntilPing();
+            Assert.Equal(1010f, PlayerOf(mover).Character.Transform.position.x);
 
             near.Send(ReceiveMessageType.NoMovePlayer, near.ID);
             update = near.Expect(SendMessageType.MapUpdate);
@@ -285,6 +288,11 @@ namespace Room.Tests
 
             member.Send(ReceiveMessageType.JoinClan, member.ID, id);
             Assert.Equal(member.ID, Int(owner.Expect(SendMessageType.RequestJoinClan), 1));
+            member.Send(ReceiveMessageType.AcceptClan, member.ID, id);
+            member.Send(ReceiveMessageType.DestroyClan, id);
+            member.ExpectNone(SendMessageType.AcceptClan);
+            Assert.Empty(clan.Members);
+            Assert.True(Server.Clans.ContainsKey(id));
             owner.Send(ReceiveMessageType.AcceptClan, member.ID, id);
             _ = member.Expect(SendMessageType.AcceptClan);
             Assert.Equal(new[] { PlayerOf(member) }, clan.Members);
