@@ -270,12 +270,12 @@ namespace Room
 
                 long playerAccountId = BitConverter.ToInt64(buffer, 1);
 
-                Action has = null;
+                Action removeOldPlayer = null;
                 foreach (Player player in Players.Values)
                 {
                     if (player.AccountID == playerAccountId || (player.Host == host && player.Connection == connection))
                     {
-                        has = () =>
+                        removeOldPlayer = () =>
                         {
                             if (DisconnectCoroutines.TryGetValue(player.ID, out Coroutine routine))
                             {
@@ -324,9 +324,9 @@ namespace Room
                     }
                 }
 
-                if (has != null)
+                if (removeOldPlayer != null)
                 {
-                    has();
+                    removeOldPlayer();
                 }
 
                 if (Players.Count < MaxPlayerCount)
@@ -346,9 +346,9 @@ namespace Room
                     }
 
                     int sumClanData = 4;
-                    foreach (Clan i3 in Clans.Values)
+                    foreach (Clan clan in Clans.Values)
                     {
-                        sumClanData += Encoding.UTF8.GetBytes(i3.Name).Length + i3.Members.Count * 4 + 16;
+                        sumClanData += Encoding.UTF8.GetBytes(clan.Name).Length + clan.Members.Count * 4 + 16;
                     }
 
                     int bufferSize = 29 + Players.Count * (40 + CharacterAbilities.DataSize) + playerNamesBufferCountSum + World_.World.BufferSize + buildingsBufferCountSum + sumClanData;
@@ -410,15 +410,15 @@ namespace Room
 
                     #region Send Envs
                     i2 = CopyBuffer(BitConverter.GetBytes(World_.World.Environment.Count), sendBuffer, i2);
-                    foreach (World_.Environment_.Environment i3 in World_.World.Environment.Values)
+                    foreach (World_.Environment_.Environment environment in World_.World.Environment.Values)
                     {
-                        i2 = CopyBuffer(BitConverter.GetBytes(i3.ID), sendBuffer, i2);
-                        i2 = CopyBuffer(BitConverter.GetBytes(i3.ResourceID), sendBuffer, i2);
-                        i2 = CopyBuffer(BitConverter.GetBytes(i3.Transform.localScale.x), sendBuffer, i2);
-                        i2 = CopyBuffer(BitConverter.GetBytes(i3.Transform.position.x), sendBuffer, i2);
-                        i2 = CopyBuffer(BitConverter.GetBytes(i3.Transform.position.y), sendBuffer, i2);
-                        i2 = CopyBuffer(BitConverter.GetBytes(i3.Transform.eulerAngles.z), sendBuffer, i2);
-                        i2 = CopyBuffer(BitConverter.GetBytes(i3.Health), sendBuffer, i2);
+                        i2 = CopyBuffer(BitConverter.GetBytes(environment.ID), sendBuffer, i2);
+                        i2 = CopyBuffer(BitConverter.GetBytes(environment.ResourceID), sendBuffer, i2);
+                        i2 = CopyBuffer(BitConverter.GetBytes(environment.Transform.localScale.x), sendBuffer, i2);
+                        i2 = CopyBuffer(BitConverter.GetBytes(environment.Transform.position.x), sendBuffer, i2);
+                        i2 = CopyBuffer(BitConverter.GetBytes(environment.Transform.position.y), sendBuffer, i2);
+                        i2 = CopyBuffer(BitConverter.GetBytes(environment.Transform.eulerAngles.z), sendBuffer, i2);
+                        i2 = CopyBuffer(BitConverter.GetBytes(environment.Health), sendBuffer, i2);
                     }
                     #endregion
                     #region Send Mobs
@@ -539,7 +539,7 @@ namespace Room
                             float _x, _y;
                             int i = 0;
                             sendBuffer[i++] = (byte)SendMessageType.MapUpdate;
-                            int playersWithCountIndexCount = 0;
+                            int playersCount = 0;
                             int playersIndex = 5;
                             foreach (Player _player in Players.Values)
                             {
@@ -549,7 +549,7 @@ namespace Room
                                     _y = _player.Character.Transform.position.y - y;
                                     if (_x * _x + _y * _y < 900)
                                     {
-                                        playersWithCountIndexCount++;
+                                        playersCount++;
                                         playersIndex = CopyBuffer(BitConverter.GetBytes(_player.ID), sendBuffer, playersIndex);
                                         playersIndex = CopyBuffer(BitConverter.GetBytes(_player.Character.Transform.position.x), sendBuffer, playersIndex);
                                         playersIndex = CopyBuffer(BitConverter.GetBytes(_player.Character.Transform.position.y), sendBuffer, playersIndex);
@@ -559,7 +559,7 @@ namespace Room
                                     }
                                 }
                             }
-                            CopyBuffer(BitConverter.GetBytes(playersWithCountIndexCount), sendBuffer, 1);
+                            CopyBuffer(BitConverter.GetBytes(playersCount), sendBuffer, 1);
 
                             int mobsCountIndex = playersIndex;
                             int count = 0;
@@ -582,7 +582,7 @@ namespace Room
 
                             CopyBuffer(BitConverter.GetBytes(count), sendBuffer, mobsCountIndex);
 
-                            if (playersWithCountIndexCount + count > 0)
+                            if (playersCount + count > 0)
                                 player1.Send(UnReliableFragmentedChannel, sendBuffer, mobsIndex);
                         }
                         break;
@@ -597,7 +597,7 @@ namespace Room
                             float _x, _y;
                             int i = 0;
                             sendBuffer[i++] = (byte)SendMessageType.MapUpdate;
-                            int playersWithCountIndexCount = 0;
+                            int playersCount = 0;
                             int playersIndex = 5;
                             foreach (Player _player in Players.Values)
                             {
@@ -607,7 +607,7 @@ namespace Room
                                     _y = _player.Character.Transform.position.y - y;
                                     if (_x * _x + _y * _y < 900)
                                     {
-                                        playersWithCountIndexCount++;
+                                        playersCount++;
                                         playersIndex = CopyBuffer(BitConverter.GetBytes(_player.ID), sendBuffer, playersIndex);
                                         playersIndex = CopyBuffer(BitConverter.GetBytes(_player.Character.Transform.position.x), sendBuffer, playersIndex);
                                         playersIndex = CopyBuffer(BitConverter.GetBytes(_player.Character.Transform.position.y), sendBuffer, playersIndex);
@@ -617,7 +617,7 @@ namespace Room
                                     }
                                 }
                             }
-                            CopyBuffer(BitConverter.GetBytes(playersWithCountIndexCount), sendBuffer, 1);
+                            CopyBuffer(BitConverter.GetBytes(playersCount), sendBuffer, 1);
 
                             int mobsCountIndex = playersIndex;
                             int count = 0;
@@ -641,7 +641,7 @@ namespace Room
 
                             CopyBuffer(BitConverter.GetBytes(count), sendBuffer, mobsCountIndex);
 
-                            if (playersWithCountIndexCount + count > 0)
+                            if (playersCount + count > 0)
                                 player1.Send(UnReliableFragmentedChannel, sendBuffer, mobsIndex);
                         }
                         break;
