@@ -285,7 +285,7 @@ namespace Room
 
                             if (host != player.Host || connection != player.Connection)
                             {
-                                sendBuffer[0] = 1;
+                                sendBuffer[0] = (byte)SendMessageType.Exception;
                                 sendBuffer[1] = 2;
                                 player.Send(ReliableChannel, sendBuffer, 2);
                             }
