@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Room.Tests
 {
-    /// <summary>The rules and error paths that the jobs rest on.</summary>
+    /// <summary>The rules and error paths that the handlers rest on.</summary>
     public class RuleTests : GameTest
     {
         [Fact]

@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Room.Tests
 {
-    /// <summary>One test a job: a handler of the server, reached as a client reaches it.</summary>
-    public class JobTests : GameTest
+    /// <summary>One test for each handler of the server, reaching it as a client does.</summary>
+    public class HandlerTests : GameTest
     {
         [Fact]
         public void ListenerGetsThePlayerCountOnConnectJoinAndQuit()
